@@ -1422,9 +1422,9 @@ namespace DistractionGrenade {
                 bool leg = b.part == Part.LegL || b.part == Part.LegR;
 
                 if (arm || leg) {
-                    // Each limb aims along its track; the left limbs take the first track of each pair.
-                    Vector3 targetDir = b.part == Part.ArmL ? armR : b.part == Part.ArmR ? armL : b.part == Part.LegL ? legR : legL;
-                    float amt = b.part == Part.ArmL ? rAmt : b.part == Part.ArmR ? lAmt : b.part == Part.LegL ? rlAmt : llAmt;
+                    // Each limb aims along its own side's track.
+                    Vector3 targetDir = b.part == Part.ArmR ? armR : b.part == Part.ArmL ? armL : b.part == Part.LegR ? legR : legL;
+                    float amt = b.part == Part.ArmR ? rAmt : b.part == Part.ArmL ? lAmt : b.part == Part.LegR ? rlAmt : llAmt;
                     // Only the shallowest bone of a limb is moved, and only when it has an end.
                     // Deeper bones keep their base pose and follow their parent.
                     if (b.depth == 0 && b.endT != null) {

@@ -14,6 +14,7 @@ public class DistractionGrenadeItem : MonoBehaviour
     private Transform fuse;       // the fuse holder
     private Transform spark;      // the burning tip
     private Transform[] segments;
+    private Vector3[] segmentStarts;   // each segment's base, where Start found it at full length
     private float burnTimer;
     private bool wasActive;
 
@@ -49,6 +50,7 @@ public class DistractionGrenadeItem : MonoBehaviour
                 else if (child.name.StartsWith("Seg ")) list.Add(child);
             }
             segments = list.ToArray();
+            segmentStarts = System.Array.ConvertAll(segments, s => s.localPosition - s.localRotation * Vector3.up * 0.006f);
         }
     }
 
@@ -81,7 +83,9 @@ public class DistractionGrenadeItem : MonoBehaviour
             if (seg.gameObject.activeSelf != alive) seg.gameObject.SetActive(alive);
 
             Vector3 fuseDir = seg.localRotation * Vector3.up;
-            Vector3 stubLocalStart = seg.localPosition - fuseDir * 0.006f;
+            // A burnt segment was last placed by half its burnt length, so its base is taken from
+            // Start rather than from where it stands now.
+            Vector3 stubLocalStart = segmentStarts[i];
             if (alive)
             {
                 seg.localScale = new Vector3(seg.localScale.x, segBurnt * 0.5f, seg.localScale.z);
