@@ -12,7 +12,7 @@ internal static class GrenadeLook
 {
     private const float BodyRadius = 0.035f;
 
-    /// <summary>An inactive burst of confetti; Explosion spawns a clone at each detonation.</summary>
+    /// <summary>A burst of confetti, inactive under its holder; Explosion spawns a clone at each detonation.</summary>
     public static GameObject ConfettiTemplate;
 
     // Untextured: every colour comes from the material, so the UVs do not matter.
@@ -59,9 +59,13 @@ internal static class GrenadeLook
 
     private static GameObject BuildConfetti()
     {
+        // Explosion spawns clones without activating them, so the template itself stays active
+        // and is kept from running by an inactive holder; a clone has no parent and so wakes.
+        var holder = new GameObject("Distraction Templates");
+        holder.SetActive(false);
+        Object.DontDestroyOnLoad(holder);
         var burst = new GameObject("Confetti");
-        burst.SetActive(false);
-        Object.DontDestroyOnLoad(burst);
+        burst.transform.SetParent(holder.transform, false);
         var card = new MeshBuilder();
         card.Panel(Vector3.zero, Vector3.back, Vector3.right, Vector3.up, 1f, 1f, Plain);
         Mesh square = card.ToMesh("Confetti Piece");
