@@ -85,25 +85,25 @@ public class RigTests : Round
     }
 
     [Fact]
-    public void Planted_foot_stays_put_while_its_leg_swings()
+    public void Planted_leg_swings_about_its_top_which_stays_on_the_body()
     {
         Enemy m = Level.Monster("Stalk", Vector3.zero);
-        Transform leg = Bone(m, "Leg_L");
+        Transform hips = Bone(m, "Hips"), leg = Bone(m, "Leg_L"), top = Bone(m, "Foot_L");
         leg.localPosition = new Vector3(-0.12f, -0.95f, 0f);
         leg.localRotation = Quaternion.Euler(0f, 0f, 180f);
-        Vector3 foot = leg.position;
+        Vector3 atRest = hips.InverseTransformPoint(top.position);
 
         Level.Fire(new Vector3(0f, 1f, -3f), new Vector3(0f, 1f, 0f));
         float drift = 0f, swing = 0f;
         for (int f = 0; f < 60; f++)
         {
             Engine.Frame(1f / 30f);
-            drift = Mathf.Max(drift, Vector3.Distance(foot, leg.position));
+            drift = Mathf.Max(drift, Vector3.Distance(atRest, hips.InverseTransformPoint(top.position)));
             swing = Mathf.Max(swing, Quaternion.Angle(Quaternion.Euler(0f, 0f, 180f), leg.localRotation));
         }
 
         Assert.True(swing > 5f);
-        Assert.True(drift < 0.08f, $"the foot slid {drift:F2} m");
+        Assert.True(drift < 0.001f, $"the leg's top left the body by {drift:F3} m");
     }
 
     [Fact]
