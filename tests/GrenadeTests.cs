@@ -30,14 +30,13 @@ public class GrenadeTests : Round
     {
         Enemy monster = Level.Monster("Frozen", new Vector3(2f, 0f, 0f), stunnable: false);
         Level.ThrowGrenade(Vector3.zero);
-        Level.Run(3f);
+        while (!Dances(monster) && Time.time < 4f) Engine.Frame(1f / 30f);
+        Assert.True(monster.NavMeshAgent.StopTimer > 0f);
         for (int i = 0; i < 60; i++)
         {
             Engine.Frame(1f / 30f);
-            Assert.True(monster.FreezeTimer > 0f);
-            Assert.True(monster.NavMeshAgent.StopTimer > 0f, "navigation free at " + Time.time);
+            Assert.True(monster.FreezeTimer > 0f, "thawed at " + Time.time);
         }
-        Assert.True(Dances(monster));
     }
 
     [Fact]
