@@ -54,28 +54,22 @@ public class GrenadeTests : Round
     }
 
     [Fact]
-    public void Gun_hit_makes_the_target_dance_for_GunDuration()
+    public void Gun_hit_dances_for_GunDuration_or_for_Duration_when_that_is_not_positive()
     {
-        Plugin.GunDuration.Value = 2f;
         Enemy monster = Level.Monster("Shot", new Vector3(0f, 0f, 5f));
-        Level.Fire(Vector3.zero, new Vector3(0f, 1f, 5f));
-        Level.Run(1.9f);
-        Assert.True(Dances(monster));
-        Level.Run(0.2f);
-        Assert.False(Dances(monster));
-    }
-
-    [Fact]
-    public void Gun_hit_uses_Duration_when_GunDuration_is_not_positive()
-    {
+        void DancesFor(float seconds)
+        {
+            Level.Fire(Vector3.zero, new Vector3(0f, 1f, 5f));
+            Level.Run(seconds - 0.1f);
+            Assert.True(Dances(monster));
+            Level.Run(0.2f);
+            Assert.False(Dances(monster));
+        }
+        Plugin.GunDuration.Value = 2f;
+        DancesFor(2f);
         Plugin.GunDuration.Value = 0f;
         Plugin.Duration.Value = 3f;
-        Enemy monster = Level.Monster("Shot", new Vector3(0f, 0f, 5f));
-        Level.Fire(Vector3.zero, new Vector3(0f, 1f, 5f));
-        Level.Run(2.9f);
-        Assert.True(Dances(monster));
-        Level.Run(0.2f);
-        Assert.False(Dances(monster));
+        DancesFor(3f);
     }
 
     [Fact]

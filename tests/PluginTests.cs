@@ -25,4 +25,27 @@ public class PluginTests : Round
         Assert.NotNull(Plugin.DanceClip);
         Assert.Equal(3.713f, Plugin.DanceClip.length, 3);
     }
+
+    [Fact]
+    public void An_unreadable_sound_is_left_out_with_a_warning()
+    {
+        string pop = Path.Combine(Path.GetDirectoryName(typeof(Plugin).Assembly.Location), "pop.wav");
+        byte[] sound = File.ReadAllBytes(pop);
+        var log = new StringWriter();
+        TextWriter console = System.Console.Out;
+        try
+        {
+            File.WriteAllText(pop, "not a sound");
+            System.Console.SetOut(log);
+            Level.Load(Folder);
+        }
+        finally
+        {
+            System.Console.SetOut(console);
+            File.WriteAllBytes(pop, sound);
+        }
+        Assert.Null(Plugin.PopClip);
+        Assert.NotNull(Plugin.HissClip);
+        Assert.Contains("[Warning:Distraction Grenade] Sound pop.wav not loaded", log.ToString());
+    }
 }
