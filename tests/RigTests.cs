@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
 using DistractionGrenade;
 using Example;
 using UnityEngine;
@@ -126,5 +128,48 @@ public class RigTests : Round
         Assert.Contains(Warnings, w => w.Contains("rest pose reset rejected"));
         Assert.True(arm > 20f);
         Assert.True(Vector3.Angle(hips.up, Vector3.up) < 1f);
+    }
+
+    [Fact]
+    public void Bone_log_lists_each_dancers_bones_and_key_only_when_turned_on()
+    {
+        var log = new List<string>();
+        void Dance(string name)
+        {
+            Plugin.Log.LogEvent += (_, e) => log.Add(e.Data.ToString());
+            Turns(Level.Monster(name, Vector3.zero).CenterTransform.position);
+        }
+        Dance("Quiet");
+        Assert.DoesNotContain(log, l => l.Contains("[Dance]"));
+
+        string cfg = Path.Combine(Folder, "BepInEx", "config", Plugin.Guid + ".cfg");
+        File.WriteAllText(cfg, File.ReadAllText(cfg).Replace("DebugLogBones = false", "DebugLogBones = true"));
+        Level.Load(Folder);
+        Dance("Loud");
+        Assert.Contains(log, l => l.StartsWith("[Dance] Loud [Loud] root="));
+        Assert.Contains(log, l => l.Contains("ArmR d0  Enemy - Loud(Clone)/Visuals/Rig/Hips/Spine/Arm_R"));
+    }
+
+    [Fact]
+    public void Monster_without_bind_poses_dances_from_the_loaded_assets_rest_pose_and_gets_its_own_back()
+    {
+        Plugin.Duration.Value = 2f;
+        Enemy asset = Level.Monster("Twin", Vector3.zero);
+        EnemyDirector.instance.enemiesSpawned.Remove(asset.EnemyParent);
+        asset.EnemyParent.name = "Enemy - Twin";
+        Engine.MakeAsset(asset.EnemyParent.gameObject);
+        Enemy twin = Level.Monster("Twin", new Vector3(-1f, 0f, 0f)), other = Level.Monster("Other", new Vector3(1f, 0f, 0f));
+        Transform twinSpine = Bone(twin, "Spine"), otherSpine = Bone(other, "Spine");
+        Quaternion bent = twinSpine.localRotation = otherSpine.localRotation = Quaternion.Euler(50f, 0f, 0f);
+
+        Level.ThrowGrenade(Vector3.zero);
+        Level.Run(3.5f);
+        Assert.True(Dances(twin) && Dances(other));
+        Assert.True(Quaternion.Angle(Quaternion.identity, twinSpine.localRotation) < 0.5f);
+        Assert.True(Quaternion.Angle(bent, otherSpine.localRotation) < 0.5f);
+
+        Level.Run(2f);
+        Assert.False(Dances(twin));
+        Assert.True(Quaternion.Angle(bent, twinSpine.localRotation) < 0.5f);
     }
 }
