@@ -69,8 +69,7 @@ namespace BepInEx.Logging
     [Flags]
     public enum LogLevel
     {
-        None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32,
-        All = Fatal | Error | Warning | Message | Info | Debug,
+        Error = 2, Warning = 4, Info = 16, Debug = 32,
     }
 
     public class LogEventArgs : EventArgs
@@ -102,7 +101,6 @@ namespace BepInEx.Logging
 
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
         public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }

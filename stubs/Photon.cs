@@ -18,7 +18,6 @@ namespace ExitGames.Client.Photon
     public struct SendOptions
     {
         public static readonly SendOptions SendReliable = new SendOptions { Reliability = true };
-        public static readonly SendOptions SendUnreliable = new SendOptions { Reliability = false };
 
         public bool Reliability;
     }
@@ -60,7 +59,6 @@ namespace Photon.Pun
     {
         // Plain fields so Instantiate copies them with the rest of a prefab.
         public int ViewID;
-        public bool IsMine = true;
     }
 
     public static class PhotonNetwork

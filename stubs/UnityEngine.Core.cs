@@ -23,7 +23,6 @@ public class Object
     public string name { get => NameHolder.objName; set => NameHolder.objName = value ?? ""; }
     internal virtual Object NameHolder => this;
 
-    public static T Instantiate<T>(T original) where T : Object => (T)Engine.Clone(original, null, default);
     public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Engine.Clone(original, position, rotation);
     public static void Destroy(Object obj, float t = 0f) => Engine.RequestDestroy(obj, t);
     public static void DontDestroyOnLoad(Object target) { }   // there is only one scene here
@@ -32,7 +31,6 @@ public class Object
     internal static bool IsNull(Object o) => ReferenceEquals(o, null) || o.dead;
     public static bool operator ==(Object a, Object b) => IsNull(a) ? IsNull(b) : !IsNull(b) && ReferenceEquals(a, b);
     public static bool operator !=(Object a, Object b) => !(a == b);
-    public static implicit operator bool(Object o) => !IsNull(o);
     public override bool Equals(object other) => ReferenceEquals(this, other);
     public override int GetHashCode() => id;
     public override string ToString() => $"{name} ({GetType().FullName})";
@@ -56,8 +54,6 @@ public sealed class GameObject : Object
     internal readonly List<Component> comps = new List<Component>();
     internal bool active = true;
     internal bool asset;   // on the root of a hierarchy given to Engine.MakeAsset
-
-    public GameObject() : this("New Game Object") { }
 
     public GameObject(string name)
     {
@@ -195,7 +191,6 @@ public static class Random
 
     public static float value => (float)(rng.Next(0, 16777217) / 16777216.0);   // 0..1, both ends included
     public static float Range(float minInclusive, float maxInclusive) => minInclusive + (maxInclusive - minInclusive) * value;
-    public static int Range(int minInclusive, int maxExclusive) => minInclusive >= maxExclusive ? minInclusive : rng.Next(minInclusive, maxExclusive);
 }
 
 public static class Resources

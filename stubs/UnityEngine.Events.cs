@@ -13,7 +13,6 @@ public class UnityEvent
     [NonSerialized] private List<UnityAction> calls = new List<UnityAction>();
 
     public void AddListener(UnityAction call) => (calls ??= new List<UnityAction>()).Add(call);
-    public void RemoveListener(UnityAction call) => calls?.Remove(call);
 
     public void Invoke()
     {

@@ -1,6 +1,5 @@
 // Stand-in for the Unity engine (UnityEngine): vectors, quaternions, matrices, bounds, colours and Mathf. Not the engine itself.
 using System;
-using System.Globalization;
 using N = System.Numerics;
 
 namespace UnityEngine;
@@ -15,19 +14,6 @@ public struct Vector2
     public float x, y;
 
     public Vector2(float x, float y) { this.x = x; this.y = y; }
-
-    public static Vector2 zero => new Vector2(0f, 0f);
-    public static Vector2 one => new Vector2(1f, 1f);
-
-    public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
-    public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
-    public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
-    public static Vector2 operator *(float d, Vector2 a) => a * d;
-    public static bool operator ==(Vector2 a, Vector2 b) => (a.x - b.x) * (a.x - b.x) + (a.y - b.y) * (a.y - b.y) < 1e-10f;
-    public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
-    public override bool Equals(object o) => o is Vector2 v && v.x.Equals(x) && v.y.Equals(y);
-    public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2);
-    public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2})", x, y);
 }
 
 public struct Vector3
@@ -35,7 +21,6 @@ public struct Vector3
     public float x, y, z;
 
     public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-    public Vector3(float x, float y) : this(x, y, 0f) { }
 
     public static Vector3 zero => new Vector3(0f, 0f, 0f);
     public static Vector3 one => new Vector3(1f, 1f, 1f);
@@ -59,7 +44,6 @@ public struct Vector3
     public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
     public static Vector3 Min(Vector3 a, Vector3 b) => new Vector3(MathF.Min(a.x, b.x), MathF.Min(a.y, b.y), MathF.Min(a.z, b.z));
     public static Vector3 Max(Vector3 a, Vector3 b) => new Vector3(MathF.Max(a.x, b.x), MathF.Max(a.y, b.y), MathF.Max(a.z, b.z));
-    public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => a + (b - a) * Mathf.Clamp01(t);
 
     public static Vector3 Project(Vector3 v, Vector3 onNormal)
     {
@@ -88,7 +72,6 @@ public struct Vector3
     public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
     public override bool Equals(object o) => o is Vector3 v && v.x.Equals(x) && v.y.Equals(y) && v.z.Equals(z);
     public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2);
-    public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2}, {2:F2})", x, y, z);
 }
 
 public struct Vector4
@@ -99,7 +82,6 @@ public struct Vector4
 
     public static implicit operator Vector3(Vector4 v) => new Vector3(v.x, v.y, v.z);
     public static implicit operator Vector4(Vector3 v) => new Vector4(v.x, v.y, v.z, 0f);
-    public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2}, {2:F2}, {3:F2})", x, y, z, w);
 }
 
 // ---- rotations -------------------------------------------------------------------------------
@@ -131,7 +113,6 @@ public struct Quaternion
     public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
     public override bool Equals(object o) => o is Quaternion q && q.x.Equals(x) && q.y.Equals(y) && q.z.Equals(z) && q.w.Equals(w);
     public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2) ^ (w.GetHashCode() >> 1);
-    public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F5}, {1:F5}, {2:F5}, {3:F5})", x, y, z, w);
 
     public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
 
@@ -177,9 +158,6 @@ public struct Quaternion
         float m = MathF.Sqrt(Dot(q, q));
         return m < Mathf.Epsilon ? identity : new Quaternion(q.x / m, q.y / m, q.z / m, q.w / m);
     }
-
-    public void Normalize() => this = Normalize(this);
-    public Quaternion normalized => Normalize(this);
 
     public static float Angle(Quaternion a, Quaternion b)
     {
@@ -269,8 +247,6 @@ public struct Matrix4x4
         m03 = column3.x; m13 = column3.y; m23 = column3.z; m33 = column3.w;
     }
 
-    public static Matrix4x4 identity => new Matrix4x4(new Vector4(1, 0, 0, 0), new Vector4(0, 1, 0, 0), new Vector4(0, 0, 1, 0), new Vector4(0, 0, 0, 1));
-
     public float this[int row, int column]
     {
         get => (row + column * 4) switch
@@ -297,16 +273,6 @@ public struct Matrix4x4
 
     public Vector4 GetColumn(int index) => new Vector4(this[0, index], this[1, index], this[2, index], this[3, index]);
 
-    public Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(
-        m00 * p.x + m01 * p.y + m02 * p.z + m03,
-        m10 * p.x + m11 * p.y + m12 * p.z + m13,
-        m20 * p.x + m21 * p.y + m22 * p.z + m23);
-
-    public Vector3 MultiplyVector(Vector3 v) => new Vector3(
-        m00 * v.x + m01 * v.y + m02 * v.z,
-        m10 * v.x + m11 * v.y + m12 * v.z,
-        m20 * v.x + m21 * v.y + m22 * v.z);
-
     // System.Numerics does the arithmetic on the same elements (its M<r+1><c+1> is our m<r><c>).
     private N.Matrix4x4 ToN() => new N.Matrix4x4(m00, m01, m02, m03, m10, m11, m12, m13, m20, m21, m22, m23, m30, m31, m32, m33);
 
@@ -315,12 +281,6 @@ public struct Matrix4x4
         new Vector4(n.M13, n.M23, n.M33, n.M43), new Vector4(n.M14, n.M24, n.M34, n.M44));
 
     public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b) => FromN(a.ToN() * b.ToN());
-
-    public static Vector4 operator *(Matrix4x4 m, Vector4 v) => new Vector4(
-        m.m00 * v.x + m.m01 * v.y + m.m02 * v.z + m.m03 * v.w,
-        m.m10 * v.x + m.m11 * v.y + m.m12 * v.z + m.m13 * v.w,
-        m.m20 * v.x + m.m21 * v.y + m.m22 * v.z + m.m23 * v.w,
-        m.m30 * v.x + m.m31 * v.y + m.m32 * v.z + m.m33 * v.w);
 
     // A singular matrix has no inverse; Unity then gives all zeros.
     public Matrix4x4 inverse => N.Matrix4x4.Invert(ToN(), out N.Matrix4x4 r) ? FromN(r) : default;
@@ -347,18 +307,6 @@ public struct Bounds
     public void Encapsulate(Vector3 point) => SetMinMax(Vector3.Min(min, point), Vector3.Max(max, point));
     public void Encapsulate(Bounds bounds) { Encapsulate(bounds.min); Encapsulate(bounds.max); }
 
-    public bool Contains(Vector3 p)
-    {
-        Vector3 lo = min, hi = max;
-        return p.x >= lo.x && p.x <= hi.x && p.y >= lo.y && p.y <= hi.y && p.z >= lo.z && p.z <= hi.z;
-    }
-
-    public bool Intersects(Bounds b)
-    {
-        Vector3 lo = min, hi = max, blo = b.min, bhi = b.max;
-        return lo.x <= bhi.x && hi.x >= blo.x && lo.y <= bhi.y && hi.y >= blo.y && lo.z <= bhi.z && hi.z >= blo.z;
-    }
-
     public float SqrDistance(Vector3 p)
     {
         Vector3 lo = min, hi = max;
@@ -367,8 +315,6 @@ public struct Bounds
         float dz = MathF.Max(0f, MathF.Max(lo.z - p.z, p.z - hi.z));
         return dx * dx + dy * dy + dz * dz;
     }
-
-    public override string ToString() => $"Center: {c}, Extents: {e}";
 }
 
 // ---- colours ---------------------------------------------------------------------------------
@@ -380,26 +326,6 @@ public struct Color
     public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
 
     public static Color white => new Color(1f, 1f, 1f);
-    public static Color black => new Color(0f, 0f, 0f);
-    public static Color red => new Color(1f, 0f, 0f);
-    public static Color green => new Color(0f, 1f, 0f);
-    public static Color blue => new Color(0f, 0f, 1f);
-    public static Color yellow => new Color(1f, 0.92156863f, 0.015686275f);
-    public static Color cyan => new Color(0f, 1f, 1f);
-    public static Color magenta => new Color(1f, 0f, 1f);
-    public static Color gray => new Color(0.5f, 0.5f, 0.5f);
-    public static Color grey => gray;
-    public static Color clear => new Color(0f, 0f, 0f, 0f);
-
-    public static Color operator *(Color c, float d) => new Color(c.r * d, c.g * d, c.b * d, c.a * d);
-    public static Color operator *(Color x, Color y) => new Color(x.r * y.r, x.g * y.g, x.b * y.b, x.a * y.a);
-    public static Color operator +(Color x, Color y) => new Color(x.r + y.r, x.g + y.g, x.b + y.b, x.a + y.a);
-    public static bool operator ==(Color x, Color y) =>
-        (x.r - y.r) * (x.r - y.r) + (x.g - y.g) * (x.g - y.g) + (x.b - y.b) * (x.b - y.b) + (x.a - y.a) * (x.a - y.a) < 1e-10f;
-    public static bool operator !=(Color x, Color y) => !(x == y);
-    public override bool Equals(object o) => o is Color c && c.r.Equals(r) && c.g.Equals(g) && c.b.Equals(b) && c.a.Equals(a);
-    public override int GetHashCode() => r.GetHashCode() ^ (g.GetHashCode() << 2) ^ (b.GetHashCode() >> 2) ^ (a.GetHashCode() >> 1);
-    public override string ToString() => string.Format(CultureInfo.InvariantCulture, "RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a);
 }
 
 public struct Color32
@@ -411,7 +337,6 @@ public struct Color32
     public static implicit operator Color(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
     public static implicit operator Color32(Color c) => new Color32(ToByte(c.r), ToByte(c.g), ToByte(c.b), ToByte(c.a));
     private static byte ToByte(float f) => (byte)MathF.Round(Mathf.Clamp01(f) * 255f);
-    public override string ToString() => $"RGBA({r}, {g}, {b}, {a})";
 }
 
 // ---- Mathf -----------------------------------------------------------------------------------
@@ -424,25 +349,19 @@ public static class Mathf
     public static readonly float Epsilon = float.Epsilon;
 
     public static float Abs(float f) => Math.Abs(f);
-    public static int Abs(int v) => Math.Abs(v);
     public static float Min(float a, float b) => a < b ? a : b;
     public static int Min(int a, int b) => a < b ? a : b;
     public static float Max(float a, float b) => a > b ? a : b;
-    public static int Max(int a, int b) => a > b ? a : b;
     public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
     public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
     public static float Clamp01(float value) => Clamp(value, 0f, 1f);
     public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-    public static float InverseLerp(float a, float b, float value) => a != b ? Clamp01((value - a) / (b - a)) : 0f;
     public static float Sqrt(float f) => MathF.Sqrt(f);
     public static float Sin(float f) => MathF.Sin(f);
     public static float Cos(float f) => MathF.Cos(f);
-    public static float Atan2(float y, float x) => MathF.Atan2(y, x);
     public static float Floor(float f) => MathF.Floor(f);
     public static int FloorToInt(float f) => (int)MathF.Floor(f);
-    public static int RoundToInt(float f) => (int)MathF.Round(f);   // halves to even, as Unity
     public static float Repeat(float t, float length) => Clamp(t - MathF.Floor(t / length) * length, 0f, length);
-    public static float Sign(float f) => f >= 0f ? 1f : -1f;
 
     public static float SmoothStep(float from, float to, float t)
     {

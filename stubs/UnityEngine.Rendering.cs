@@ -16,11 +16,9 @@ public class Mesh : Object
 
     // Like Unity's, the array properties hand out and take copies.
     public Vector3[] vertices { get => (Vector3[])verts.Clone(); set => verts = Copy(value); }
-    public Vector3[] normals { get => (Vector3[])norms.Clone(); set => norms = Copy(value); }
     public Vector2[] uv { get => (Vector2[])uvs.Clone(); set => uvs = Copy(value); }
     public Matrix4x4[] bindposes { get => (Matrix4x4[])binds.Clone(); set => binds = Copy(value); }
     public Bounds bounds { get; set; }
-    public int vertexCount => verts.Length;
 
     public int[] triangles
     {
@@ -64,26 +62,11 @@ public class Mesh : Object
         for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
         norms = n;
     }
-
-    internal override Object CloneAsset() =>
-        new Mesh { verts = verts, norms = norms, uvs = uvs, tris = tris, binds = binds, bounds = bounds };
 }
 
 public class MeshFilter : Component
 {
     public Mesh sharedMesh { get; set; }
-
-    // As in Unity, reading mesh gives this filter its own copy the first time.
-    [NonSerialized] private bool ownMesh;
-    public Mesh mesh
-    {
-        get
-        {
-            if (!ownMesh && sharedMesh != null) { sharedMesh = Instantiate(sharedMesh); ownMesh = true; }
-            return sharedMesh;
-        }
-        set { sharedMesh = value; ownMesh = true; }
-    }
 }
 
 // ---- renderers -------------------------------------------------------------------------------
@@ -92,18 +75,6 @@ public class Renderer : Component
 {
     public bool enabled { get; set; } = true;
     public Material sharedMaterial { get; set; }
-
-    // As in Unity, reading material gives this renderer its own copy the first time.
-    [NonSerialized] private bool ownMaterial;
-    public Material material
-    {
-        get
-        {
-            if (!ownMaterial && sharedMaterial != null) { sharedMaterial = new Material(sharedMaterial); ownMaterial = true; }
-            return sharedMaterial;
-        }
-        set { sharedMaterial = value; ownMaterial = true; }
-    }
 
     // The world AABB of the mesh bounds through the transform; with no mesh, a point at the position.
     public Bounds bounds
@@ -127,7 +98,6 @@ public class SkinnedMeshRenderer : Renderer
 {
     public Mesh sharedMesh { get; set; }
     public Transform[] bones { get; set; } = new Transform[0];
-    public Transform rootBone { get; set; }
     internal override Mesh BoundsMesh => sharedMesh;
 }
 
@@ -138,14 +108,12 @@ public class LineRenderer : Renderer { }
 // ---- textures, shaders, materials ------------------------------------------------------------
 
 public enum TextureFormat { RGBA32 = 4 }
-public enum FilterMode { Point, Bilinear, Trilinear }
-public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+public enum TextureWrapMode { Repeat, Clamp }
 
 public class Texture : Object
 {
     public int width { get; internal set; }
     public int height { get; internal set; }
-    public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
     public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
 }
 
@@ -206,15 +174,6 @@ public class Material : Object
         colors["_Color"] = Color.white;   // the usual shader default
     }
 
-    public Material(Material source)
-    {
-        shader = source.shader;
-        name = source.name;
-        colors = new Dictionary<string, Color>(source.colors);
-        textures = new Dictionary<string, Texture>(source.textures);
-        keywords = new HashSet<string>(source.keywords);
-    }
-
     public Shader shader { get; set; }
     public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
     public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
@@ -224,9 +183,6 @@ public class Material : Object
     public void SetTexture(string name, Texture value) => textures[name] = value;
     public Texture GetTexture(string name) => textures.TryGetValue(name, out Texture t) ? t : null;
     public void EnableKeyword(string keyword) => keywords.Add(keyword);
-    public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
-
-    internal override Object CloneAsset() => new Material(this);
 }
 
 // ---- lights, cameras, animation --------------------------------------------------------------
@@ -284,9 +240,6 @@ public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
 
 public struct LayerMask
 {
-    public int value { get; set; }
-    public static implicit operator int(LayerMask mask) => mask.value;
-    public static implicit operator LayerMask(int value) => new LayerMask { value = value };
 }
 
 public static class Physics
@@ -308,7 +261,7 @@ public static class Physics
 
 // ---- audio -----------------------------------------------------------------------------------
 
-public enum AudioRolloffMode { Logarithmic, Linear, Custom }
+public enum AudioRolloffMode { Logarithmic, Linear }
 
 public class AudioSource : Behaviour
 {
@@ -354,14 +307,6 @@ public sealed class AudioClip : Object
         int start = offsetSamples * channels;
         if (values == null || start < 0 || start > data.Length) return false;
         Array.Copy(values, 0, data, start, Math.Min(values.Length, data.Length - start));
-        return true;
-    }
-
-    public bool GetData(float[] values, int offsetSamples)
-    {
-        int start = offsetSamples * channels;
-        if (values == null || start < 0 || start > data.Length) return false;
-        Array.Copy(data, start, values, 0, Math.Min(values.Length, data.Length - start));
         return true;
     }
 }
