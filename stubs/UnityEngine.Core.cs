@@ -34,9 +34,6 @@ public class Object
     public override bool Equals(object other) => ReferenceEquals(this, other);
     public override int GetHashCode() => id;
     public override string ToString() => $"{name} ({GetType().FullName})";
-
-    // Instantiate of something other than a GameObject or Component (a mesh, a material).
-    internal virtual Object CloneAsset() => throw new NotSupportedException($"Instantiate of a {GetType().Name} is not supported by this stand-in.");
 }
 
 [AttributeUsage(AttributeTargets.Class)]
@@ -368,12 +365,8 @@ public static class Engine
     {
         if (Object.IsNull(original)) throw new ArgumentException("The Object you want to instantiate is null.");
         GameObject source = original as GameObject ?? (original as Component)?.go;
-        if (source is null)
-        {
-            Object copy = original.CloneAsset();
-            copy.name = original.name + "(Clone)";
-            return copy;
-        }
+        // Only hierarchies are copied here; nothing instantiates a mesh or a material.
+        if (source is null) throw new NotSupportedException($"Instantiate of a {original.GetType().Name} is not supported by this stand-in.");
 
         var map = new Dictionary<Object, Object>();
         var pairs = new List<KeyValuePair<Component, Component>>();
