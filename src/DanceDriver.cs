@@ -152,9 +152,10 @@ namespace DistractionGrenade {
 
         private void Setup(float duration, double startTime, Enemy enemy, PlayerAvatar player) {
             // Duration and start time are replaced on every call, so a repeat throw restarts the
-            // timer of the running dance.
+            // timer of the running dance; the hold is refreshed on the next frame to match.
             this.duration = duration;
             this.startTime = startTime;
+            this.lastHold = -1;
             this.enemy = enemy;
             this.player = player;
             this.root = this.transform;

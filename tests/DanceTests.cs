@@ -45,6 +45,18 @@ public class DanceTests : Round
         Assert.Single(Bone(monster, "Visuals").GetComponentsInChildren<AudioSource>());
         Level.Run(1.5f);
         Assert.False(Dances(monster));
+
+        // A gun hit late in a new grenade dance restarts it for the shorter GunDuration; the hold
+        // is renewed at once and still outlasts the dance.
+        Plugin.GunDuration.Value = 2f;
+        Level.ThrowGrenade(Vector3.zero);
+        Level.Run(6.3f);
+        Level.Fire(new Vector3(2f, 1f, -5f), new Vector3(2f, 1f, 0f));
+        Level.Run(1.9f);
+        Assert.True(Dances(monster));
+        Level.Run(0.2f);
+        Assert.False(Dances(monster));
+        Assert.True(monster.StateStunned.stunTimer > 0f);
     }
 
     [Fact]
