@@ -9,7 +9,7 @@ namespace UnityEngine;
 
 public class Mesh : Object
 {
-    private Vector3[] verts = new Vector3[0], norms = new Vector3[0];
+    private Vector3[] verts = new Vector3[0];
     private Vector2[] uvs = new Vector2[0];
     private int[] tris = new int[0];
     private Matrix4x4[] binds = new Matrix4x4[0];
@@ -47,21 +47,8 @@ public class Mesh : Object
         bounds = b;
     }
 
-    // Each vertex gets the sum of its triangles' normals weighted by their area, normalized.
-    public void RecalculateNormals()
-    {
-        var n = new Vector3[verts.Length];
-        for (int i = 0; i + 2 < tris.Length; i += 3)
-        {
-            Vector3 a = verts[tris[i]];
-            Vector3 face = Vector3.Cross(verts[tris[i + 1]] - a, verts[tris[i + 2]] - a);   // length = 2 x area
-            n[tris[i]] += face;
-            n[tris[i + 1]] += face;
-            n[tris[i + 2]] += face;
-        }
-        for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
-        norms = n;
-    }
+    // Normals only light the mesh, and this stand-in draws nothing, so there is nothing to keep.
+    public void RecalculateNormals() { }
 }
 
 public class MeshFilter : Component
