@@ -281,18 +281,18 @@ namespace DistractionGrenade {
             }
 
             // Without any arm, legs marked "front"/"fore" are driven as arms.
-            bool anyBipedLeg = false, anyFront = false;
-            // anyBipedLeg is set by arm bones; legs count only through the front/fore test.
+            bool anyArm = false, anyFront = false;
+            // Legs count only through the front/fore test.
             foreach (Bone b in bones) {
                 if (b.part == Part.ArmL || b.part == Part.ArmR) {
-                    anyBipedLeg = true;
+                    anyArm = true;
                 } else if (b.part == Part.LegL || b.part == Part.LegR) {
                     if (FrontRx.IsMatch(b.t.name)) {
                         anyFront = true;
                     }
                 }
             }
-            if (!anyBipedLeg && anyFront) {
+            if (!anyArm && anyFront) {
                 foreach (Bone b in bones) {
                     if (b.part == Part.LegL || b.part == Part.LegR) {
                         if (FrontRx.IsMatch(b.t.name)) {
@@ -419,28 +419,28 @@ namespace DistractionGrenade {
                 }
                 // The joint is the shallowest joint bone on the way to the end that splits the
                 // chain into two real segments.
-                Vector3 restAhead = EndPos(b);
+                Vector3 restEnd = EndPos(b);
                 // The joint picked while scoring is replaced here by the shallowest bone that
                 // still leaves each segment at least 15% of the chain.
-                Bone extremeAnc = null;
-                int extremeDepth = int.MaxValue;
+                Bone shallowest = null;
+                int shallowestDepth = int.MaxValue;
                 foreach (Bone c in joints) {
                     if (b.endT == c.t || !b.endT.IsChildOf(c.t)) {
                         continue;
                     }
                     float seg1 = Vector3.Distance(c.t.position, rootPos);
-                    float seg2 = Vector3.Distance(restAhead, c.t.position);
+                    float seg2 = Vector3.Distance(restEnd, c.t.position);
                     float tip = seg1 + seg2;
                     if (seg1 < 0.15f * tip || seg2 < 0.15f * tip) {
                         continue;
                     }
                     int depth = HierarchyDepth(c.t);
-                    if (depth < extremeDepth) {
-                        extremeDepth = depth;
-                        extremeAnc = c;
+                    if (depth < shallowestDepth) {
+                        shallowestDepth = depth;
+                        shallowest = c;
                     }
                 }
-                b.joint = extremeAnc;
+                b.joint = shallowest;
                 // A leg whose end sits well above its root in the prefab pose is re-measured from
                 // its highest point and treated as a planted foot.
                 if ((b.part == Part.LegL || b.part == Part.LegR) && b.endT != null) {
@@ -452,21 +452,21 @@ namespace DistractionGrenade {
                     // Example: a 1 m leg whose end sits 0.25 m above its root is planted; at 0.15
                     // m it is not.
                     if (f0.y > p0.y + 0.2f * leg) {
-                        Transform lowest = null;
-                        float bestDrop = float.NegativeInfinity;
+                        Transform highest = null;
+                        float bestHeight = float.NegativeInfinity;
                         // Keeps the node with the greatest height above the root; the mesh pass
                         // below does the same for corners.
                         foreach (Transform t in b.t.GetComponentsInChildren<Transform>(false)) {
                             if (t == b.t || HardSkipRx.IsMatch(t.name) || SkipRx.IsMatch(t.name) || UnderHeld(t, b.t)) {
                                 continue;
                             }
-                            float drop = PrefabTwin(t).position.y - p0.y;
-                            if (drop > bestDrop) {
-                                bestDrop = drop;
-                                lowest = t;
+                            float height = PrefabTwin(t).position.y - p0.y;
+                            if (height > bestHeight) {
+                                bestHeight = height;
+                                highest = t;
                             }
                         }
-                        float vertDrop = float.NegativeInfinity;
+                        float vertHeight = float.NegativeInfinity;
                         Transform vert = null;
                         Vector3 vertCorner = Vector3.zero;
                         foreach (MeshFilter mesh in b.t.GetComponentsInChildren<MeshFilter>(false)) {
@@ -481,9 +481,9 @@ namespace DistractionGrenade {
                             Transform tw = PrefabTwin(mesh.transform);
                             for (int i = 0; i < 8; i++) {
                                 Vector3 corner = mb.center + Vector3.Scale(mb.extents, new Vector3((i & 1) * 2 - 1, ((i >> 1) & 1) * 2 - 1, ((i >> 2) & 1) * 2 - 1));
-                                float drop = tw.TransformPoint(corner).y - p0.y;
-                                if (drop > vertDrop) {
-                                    vertDrop = drop;
+                                float height = tw.TransformPoint(corner).y - p0.y;
+                                if (height > vertHeight) {
+                                    vertHeight = height;
                                     vert = mesh.transform;
                                     vertCorner = corner;
                                 }
@@ -493,10 +493,10 @@ namespace DistractionGrenade {
                         // corner, and either must be over 1 cm above the root. Example: corner 0.5
                         // m, node 0.35 m, and 0.35 ≥ 0.30, so the node wins. If neither qualifies,
                         // the earlier end is kept but the leg is still planted.
-                        if (lowest != null && (vert == null || bestDrop >= 0.6f * vertDrop) && bestDrop > 0.01f) {
-                            b.endT = lowest;
+                        if (highest != null && (vert == null || bestHeight >= 0.6f * vertHeight) && bestHeight > 0.01f) {
+                            b.endT = highest;
                             b.endLocal = Vector3.zero;
-                        } else if (vert != null && vertDrop > 0.01f) {
+                        } else if (vert != null && vertHeight > 0.01f) {
                             b.endT = vert;
                             b.endLocal = vertCorner;
                         }
@@ -705,7 +705,7 @@ namespace DistractionGrenade {
                             top = p;
                         }
                     }
-                    Part p2;
+                    Part part;
                     if (top == null) {
                         float y = kv.Value.y;
                         // Example: minY 0 and height 2. On-axis bones above 1.6 are head or upper
@@ -719,9 +719,9 @@ namespace DistractionGrenade {
                                     break;
                                 }
                             }
-                            p2 = offAxisBelow ? Part.Spine : Part.Head;
+                            part = offAxisBelow ? Part.Spine : Part.Head;
                         } else if (y > minY + 0.25f * height) {
-                            p2 = Part.Spine;
+                            part = Part.Spine;
                         } else {
                             continue;
                         }
@@ -729,9 +729,9 @@ namespace DistractionGrenade {
                         // Side and arm-or-leg both come from the off-axis top bone: left of the
                         // axis in mesh space, and an arm when above the pelvis.
                         bool left = rest[top].x < axisX;
-                        p2 = rest[top].y > pelvis ? (left ? Part.ArmL : Part.ArmR) : (left ? Part.LegL : Part.LegR);
+                        part = rest[top].y > pelvis ? (left ? Part.ArmL : Part.ArmR) : (left ? Part.LegL : Part.LegR);
                     }
-                    Add(t, p2, -1);
+                    Add(t, part, -1);
                 }
 
                 Matrix4x4 meshToWorld = smr.transform.localToWorldMatrix;
@@ -972,7 +972,7 @@ namespace DistractionGrenade {
         private void RerootDetachedLimbs() {
             // Measurements use the prefab asset's pose when one is found, else the live pose.
             Transform prefabRoot = enemy != null ? FindPrefabRoot() : null;
-            Transform P(Transform t) {
+            Transform InPrefab(Transform t) {
                 if (prefabRoot == null) {
                     return t;
                 }
@@ -998,24 +998,24 @@ namespace DistractionGrenade {
                 }
             }
             foreach (Bone top in tops) {
-                Transform tt = P(top.t);
+                Transform topNode = InPrefab(top.t);
                 // reach is the distance to the farthest visible mesh corner under the limb root.
-                List<Vector3> mine = MeshCorners(tt);
+                List<Vector3> mine = MeshCorners(topNode);
                 if (mine.Count == 0) {
                     continue;
                 }
                 float reach = 0f;
                 foreach (Vector3 c in mine) {
-                    reach = Mathf.Max(reach, Vector3.Distance(c, tt.position));
+                    reach = Mathf.Max(reach, Vector3.Distance(c, topNode.position));
                 }
                 // The first mesh is the shallowest visible one; only its own corners are measured.
-                Transform first = FirstMeshNode(tt);
+                Transform first = FirstMeshNode(topNode);
                 if (first == null) {
                     continue;
                 }
                 float nearest = float.MaxValue;
                 foreach (Vector3 c in MeshCorners(first, true)) {
-                    nearest = Mathf.Min(nearest, Vector3.Distance(c, tt.position));
+                    nearest = Mathf.Min(nearest, Vector3.Distance(c, topNode.position));
                 }
                 // Example: reach 1.0 m and a nearest first-mesh corner 0.4 m away exceeds 0.25, so
                 // a replacement is sought. At 0.2 m the limb is kept.
@@ -1030,14 +1030,14 @@ namespace DistractionGrenade {
                     if (cand == top || cand.part != top.part || !cand.t.IsChildOf(top.t)) {
                         continue;
                     }
-                    Transform tc = P(cand.t);
-                    List<Vector3> theirs = MeshCorners(tc);
+                    Transform candNode = InPrefab(cand.t);
+                    List<Vector3> theirs = MeshCorners(candNode);
                     if (theirs.Count == 0) {
                         continue;
                     }
                     float near = float.MaxValue;
                     foreach (Vector3 c in theirs) {
-                        near = Mathf.Min(near, Vector3.Distance(c, tc.position));
+                        near = Mathf.Min(near, Vector3.Distance(c, candNode.position));
                     }
                     if (near > 0.25f * reach) {
                         continue;
@@ -1309,10 +1309,10 @@ namespace DistractionGrenade {
 
             Vector3 armR = Dir(0); Vector3 armL = Dir(4);
             Vector3 legR = Dir(8); Vector3 legL = Dir(12);
-            float rAmt = Ch(3);
-            float lAmt = Ch(7);
-            float rlAmt = Ch(11);
-            float llAmt = Ch(15);
+            float armRAmt = Ch(3);
+            float armLAmt = Ch(7);
+            float legRAmt = Ch(11);
+            float legLAmt = Ch(15);
             float yaw = Ch(16) * intensity;
             float roll = Ch(17) * intensity;
             float lift = Ch(18) * intensity;
@@ -1425,7 +1425,7 @@ namespace DistractionGrenade {
                 if (arm || leg) {
                     // Each limb aims along its own side's track.
                     Vector3 targetDir = b.part == Part.ArmR ? armR : b.part == Part.ArmL ? armL : b.part == Part.LegR ? legR : legL;
-                    float amt = b.part == Part.ArmR ? rAmt : b.part == Part.ArmL ? lAmt : b.part == Part.LegR ? rlAmt : llAmt;
+                    float amt = b.part == Part.ArmR ? armRAmt : b.part == Part.ArmL ? armLAmt : b.part == Part.LegR ? legRAmt : legLAmt;
                     // Only the shallowest bone of a limb is moved, and only when it has an end.
                     // Deeper bones keep their base pose and follow their parent.
                     if (b.depth == 0 && b.endT != null) {
@@ -1436,31 +1436,31 @@ namespace DistractionGrenade {
                         if (b.planted) {
                             // Planted foot: swing the limb against the target, then shift it
                             // back so the foot stays where it was.
-                            Vector3 fFoot = EndPos(b);
-                            Vector3 fSeg = b.t.position;
-                            float legLength = Vector3.Distance(fFoot, fSeg);
-                            // g is the foot pushed along the track by amt leg lengths. Turning
-                            // root-to-foot onto the direction from g to the foot, then moving the
-                            // root so the foot returns, shifts the root toward the track while the
-                            // foot stays put.
-                            Vector3 g = fFoot + targetDir * amt * legLength;
-                            Vector3 com = fFoot - fSeg;
-                            Vector3 then = fFoot - g;
-                            if (com.sqrMagnitude > 1e-8f && then.sqrMagnitude > 1e-8f) {
-                                Quaternion q = Quaternion.FromToRotation(com, then);
+                            Vector3 foot = EndPos(b);
+                            Vector3 legRoot = b.t.position;
+                            float legLength = Vector3.Distance(foot, legRoot);
+                            // target is the foot pushed along the track by amt leg lengths.
+                            // Turning root-to-foot onto the direction from target to the foot,
+                            // then moving the root so the foot returns, shifts the root toward the
+                            // track while the foot stays put.
+                            Vector3 target = foot + targetDir * amt * legLength;
+                            Vector3 rootToFoot = foot - legRoot;
+                            Vector3 targetToFoot = foot - target;
+                            if (rootToFoot.sqrMagnitude > 1e-8f && targetToFoot.sqrMagnitude > 1e-8f) {
+                                Quaternion q = Quaternion.FromToRotation(rootToFoot, targetToFoot);
                                 b.t.rotation = Quaternion.Slerp(Quaternion.identity, q, weight) * b.t.rotation;
                             }
                             // Planted bones have hasPos set, so this position is reset from base
                             // every frame instead of accumulating.
-                            b.t.position += fFoot - EndPos(b);
+                            b.t.position += foot - EndPos(b);
                         } else if (b.joint != null) {
                             TwoBone(b, targetDir, amt, down, weight, worldUp, fwd);
                         } else {
-                            Vector3 floorEnd = EndPos(b);
-                            Vector3 floorVector = floorEnd - b.t.position;
-                            if (floorVector.sqrMagnitude > 1e-8f) {
-                                Quaternion floorQuat = Quaternion.FromToRotation(floorVector.normalized, targetDir);
-                                b.t.rotation = Quaternion.Slerp(Quaternion.identity, floorQuat, weight) * b.t.rotation;
+                            Vector3 endPos = EndPos(b);
+                            Vector3 toEnd = endPos - b.t.position;
+                            if (toEnd.sqrMagnitude > 1e-8f) {
+                                Quaternion turn = Quaternion.FromToRotation(toEnd.normalized, targetDir);
+                                b.t.rotation = Quaternion.Slerp(Quaternion.identity, turn, weight) * b.t.rotation;
                             }
                         }
                     }
@@ -1489,12 +1489,12 @@ namespace DistractionGrenade {
 
             // The spine is shifted so the lowest foot stays at the rest floor, within a cap
             // scaled by the model's height.
-            float pose = LowestFoot();
+            float danceFloor = LowestFoot();
             // LowestFoot is NaN when no depth-0 leg has an end; the body is then not shifted.
-            if (!float.IsNaN(restFloor) && !float.IsNaN(pose)) {
+            if (!float.IsNaN(restFloor) && !float.IsNaN(danceFloor)) {
                 // The correction is capped at 0.6 of model height either way; for a 2 m model that
                 // is at most 1.2 m.
-                float delta = Mathf.Clamp(restFloor - pose, -0.6f * scale, 0.6f * scale);
+                float delta = Mathf.Clamp(restFloor - danceFloor, -0.6f * scale, 0.6f * scale);
                 if (Mathf.Abs(delta) < 5f * scale) {
                     foreach (Bone b in bones) {
                         if (b.t != null && b.part == Part.Spine && b.depth == 0) {
@@ -1510,7 +1510,7 @@ namespace DistractionGrenade {
 
             if (Plugin.DebugLogBones.Value && !reportedMovers && elapsed > 2.5) {
                 reportedMovers = true;
-                Plugin.Log.LogDebug($"[Dance] floors: held {restFloor:F3}, dance {pose:F3}, lift {restFloor - pose:F3} (scale {scale:F2})");
+                Plugin.Log.LogDebug($"[Dance] floors: held {restFloor:F3}, dance {danceFloor:F3}, lift {restFloor - danceFloor:F3} (scale {scale:F2})");
                 foreach (KeyValuePair<Transform, Vector3> kv in startLocalPos) {
                     if (kv.Key == null) {
                         continue;
@@ -1790,9 +1790,9 @@ namespace DistractionGrenade {
                 // Only objects outside every scene are considered, i.e. loaded assets rather than
                 // spawned instances.
                 if (!enemyParent.gameObject.scene.IsValid()) {
-                    string an = enemyParent.gameObject.name;
+                    string assetName = enemyParent.gameObject.name;
                     // The asset name may be the key itself or the key with the "Enemy - " prefix.
-                    if (an == key || an == "Enemy - " + key) {
+                    if (assetName == key || assetName == "Enemy - " + key) {
                         match = enemyParent.gameObject;
                         break;
                     }
@@ -1854,7 +1854,7 @@ namespace DistractionGrenade {
             if (top == null) {
                 return;
             }
-            GameObject pipe = top.root.gameObject;
+            GameObject asset = top.root.gameObject;
 
             // Spine and head bones plus every ancestor up to the root get prefab rotations, so the
             // whole chain leading to them is restored.
@@ -1883,7 +1883,7 @@ namespace DistractionGrenade {
                 }
             }
             if (Plugin.DebugLogBones.Value) {
-                Plugin.Log.LogDebug($"[Dance] prefab rest pose: {prefabRest.Count} nodes from \"{pipe.name}\".");
+                Plugin.Log.LogDebug($"[Dance] prefab rest pose: {prefabRest.Count} nodes from \"{asset.name}\".");
             }
         }
     }
