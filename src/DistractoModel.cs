@@ -11,39 +11,39 @@ internal static class DistractoModel
 {
     public const float HeadRadius = 0.048f;                     // the muzzle head's radius
     /// <summary>
-    /// Atlas side in pixels. A below must be built with the same size, or the UV rects stop
-    /// matching the texture.
+    /// Atlas side in pixels. UvAtlas below is built with this size too, so its UV rects match the
+    /// texture.
     /// </summary>
-    private const int S = 256;
+    private const int AtlasSize = 256;
 
     public static Texture2D BuildAtlas()
     {
-        var atlas = new PixelAtlas(S, 1234);
+        var atlas = new PixelAtlas(AtlasSize, 1234);
 
         // Layout: the top half holds paint and the four 32px bands, rows 128 to 192 the head face,
         // and rows 192 to 224 eight swatches. Each region must match its UvRect below.
-        atlas.Fill(0, 0, S, S, ColWhite, 0);
+        atlas.Fill(0, 0, AtlasSize, AtlasSize, ColWhite, 0);
         atlas.Fill(0, 0, 128, 128, ColWhite, 5);
         atlas.Scuffs(0, 0, 128, 128, 45, 22);
 
-        atlas.DiagonalStripes(128, 0, S, 32, ColMagenta, ColBlack, 8);
+        atlas.DiagonalStripes(128, 0, AtlasSize, 32, ColMagenta, ColBlack, 8);
 
-        atlas.Fill(128, 32, S, 64, ColMagenta, 4);
+        atlas.Fill(128, 32, AtlasSize, 64, ColMagenta, 4);
         atlas.Text("DISTRACT-O", 192, 44, 2, ColWhite);
         // Two thin black lines frame the logo band top and bottom.
         atlas.Fill(130, 34, 254, 36, ColBlack, 0);
         atlas.Fill(130, 60, 254, 62, ColBlack, 0);
 
-        atlas.Fill(128, 64, S, 96, ColDark, 3);
+        atlas.Fill(128, 64, AtlasSize, 96, ColDark, 3);
         for (int i = 0; i < 10; i++)
             atlas.Fill(132 + i * 12, 68, 138 + i * 12, 92, new Color32(14, 14, 16, 255), 0);   // vent holes
 
-        atlas.Fill(128, 96, S, 128, ColBlack, 2);
-        atlas.Fill(128, 110, S, 113, ColWhite, 0);
+        atlas.Fill(128, 96, AtlasSize, 128, ColBlack, 2);
+        atlas.Fill(128, 110, AtlasSize, 113, ColWhite, 0);
 
         // ---- the muzzle head's face ----
-        atlas.Fill(0, 128, S, 192, ColWhite, 3);
-        atlas.Scuffs(0, 128, S, 192, 25, 14);
+        atlas.Fill(0, 128, AtlasSize, 192, ColWhite, 3);
+        atlas.Scuffs(0, 128, AtlasSize, 192, 25, 14);
         // Centre of the face region, which spans x 0 to 256 and y 128 to 192.
         float cx = 128, cy = 160;
         atlas.Line(cx - 9, cy - 4, cx - 7, cy + 9, 4.5f, ColBlack);
@@ -59,7 +59,7 @@ internal static class DistractoModel
         atlas.Fill(128, 192, 160, 224, ColMagenta, 4);
         atlas.Fill(160, 192, 192, 224, ColCyan, 0);
         atlas.Fill(192, 192, 224, 224, new Color32(255, 90, 200, 255), 0);
-        atlas.Fill(224, 192, S, 224, ColDark, 3);
+        atlas.Fill(224, 192, AtlasSize, 224, ColDark, 3);
 
         return atlas.ToTexture("Distracto Atlas", false);
     }
@@ -67,8 +67,8 @@ internal static class DistractoModel
     /// <summary>Black except the two glowing swatches.</summary>
     public static Texture2D BuildEmission()
     {
-        var atlas = new PixelAtlas(S, 1);
-        atlas.Fill(0, 0, S, S, new Color32(0, 0, 0, 255), 0);
+        var atlas = new PixelAtlas(AtlasSize, 1);
+        atlas.Fill(0, 0, AtlasSize, AtlasSize, new Color32(0, 0, 0, 255), 0);
         // These cells must sit where GlowCyan and GlowMagenta sit in the colour atlas, or the
         // wrong parts will glow.
         atlas.Fill(160, 192, 192, 224, ColCyan, 0);
@@ -148,25 +148,25 @@ internal static class DistractoModel
     public static readonly Vector3 Muzzle = new(0, 0, 0.50f);   // where the shots leave
 
     /// <summary>
-    /// Only used to compute UV rects. Static initializers run in textual order, so A must stay
-    /// declared above the rects that use it.
+    /// Only used to compute UV rects. Static initializers run in textual order, so UvAtlas must
+    /// stay declared above the rects that use it.
     /// </summary>
-    private static readonly PixelAtlas A = new(256, 1234);
+    private static readonly PixelAtlas UvAtlas = new(AtlasSize, 1234);
 
-    private static readonly UvRect Paint = A.Rect(0, 0, 128, 128);
-    private static readonly UvRect Hazard = A.Rect(128, 0, 256, 32);    // hazard stripes
-    private static readonly UvRect Label = A.Rect(128, 32, 256, 64);    // logo band
-    private static readonly UvRect Vents = A.Rect(128, 64, 256, 96);
-    private static readonly UvRect Trim = A.Rect(128, 96, 256, 128);
-    private static readonly UvRect FaceUv = A.Rect(0, 128, 256, 192);   // the muzzle head
-    private static readonly UvRect Rubber = A.Swatch(0, 192);
-    private static readonly UvRect Steel = A.Swatch(32, 192);
-    private static readonly UvRect White = A.Swatch(64, 192);
-    private static readonly UvRect Black = A.Swatch(96, 192);
-    private static readonly UvRect Magenta = A.Swatch(128, 192);
-    private static readonly UvRect GlowCyan = A.Swatch(160, 192);
-    private static readonly UvRect GlowMagenta = A.Swatch(192, 192);
-    private static readonly UvRect Dark = A.Swatch(224, 192);
+    private static readonly UvRect Paint = UvAtlas.Rect(0, 0, 128, 128);
+    private static readonly UvRect Hazard = UvAtlas.Rect(128, 0, AtlasSize, 32);    // hazard stripes
+    private static readonly UvRect Label = UvAtlas.Rect(128, 32, AtlasSize, 64);    // logo band
+    private static readonly UvRect Vents = UvAtlas.Rect(128, 64, AtlasSize, 96);
+    private static readonly UvRect Trim = UvAtlas.Rect(128, 96, AtlasSize, 128);
+    private static readonly UvRect FaceUv = UvAtlas.Rect(0, 128, AtlasSize, 192);   // the muzzle head
+    private static readonly UvRect Rubber = UvAtlas.Swatch(0, 192);
+    private static readonly UvRect Steel = UvAtlas.Swatch(32, 192);
+    private static readonly UvRect White = UvAtlas.Swatch(64, 192);
+    private static readonly UvRect Black = UvAtlas.Swatch(96, 192);
+    private static readonly UvRect Magenta = UvAtlas.Swatch(128, 192);
+    private static readonly UvRect GlowCyan = UvAtlas.Swatch(160, 192);
+    private static readonly UvRect GlowMagenta = UvAtlas.Swatch(192, 192);
+    private static readonly UvRect Dark = UvAtlas.Swatch(224, 192);
 
     private static readonly Color32
         ColWhite = new(238, 236, 232, 255), ColBlack = new(22, 22, 24, 255),
