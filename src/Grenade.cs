@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using BepInEx;
 using Photon.Pun;
 using UnityEngine;
@@ -41,7 +42,7 @@ public class DistractionGrenadeItem : MonoBehaviour
         fuse = transform.Find("Fuse");
         if (fuse != null)
         {
-            var list = new System.Collections.Generic.List<Transform>();
+            var list = new List<Transform>();
             foreach (Transform child in fuse)
             {
                 // Segment i is treated as starting i * 12mm along the fuse, so their order under
@@ -151,7 +152,7 @@ public class DistractionGrenadeItem : MonoBehaviour
         float radius = Plugin.Radius.Value;
         float duration = Plugin.Duration.Value;
 
-        var enemyIndices = new System.Collections.Generic.List<int>();
+        var enemyIndices = new List<int>();
         if (Plugin.AffectEnemies.Value && EnemyDirector.instance != null)
             foreach (var parent in EnemyDirector.instance.enemiesSpawned)
             {
@@ -165,7 +166,7 @@ public class DistractionGrenadeItem : MonoBehaviour
                 if (index >= 0) enemyIndices.Add(index);
             }
 
-        var playerIds = new System.Collections.Generic.List<int>();
+        var playerIds = new List<int>();
         if (Plugin.AffectPlayers.Value)
             foreach (var avatar in SemiFunc.PlayerGetAllPlayerAvatarWithinRange(radius, origin, false, default))
             {
@@ -202,8 +203,8 @@ public class DistractoBullet : MonoBehaviour
         float radius = Plugin.GunHitRadius.Value;
         Vector3 at = shot.hitPosition;
 
-        var enemyIndices = new System.Collections.Generic.List<int>();
-        var playerIds = new System.Collections.Generic.List<int>();
+        var enemyIndices = new List<int>();
+        var playerIds = new List<int>();
         // All layers and trigger colliders are included. One body can own several colliders, so
         // the Contains checks below keep each id once.
         foreach (Collider c in Physics.OverlapSphere(at, radius, ~0, QueryTriggerInteraction.Collide))
