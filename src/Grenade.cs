@@ -68,32 +68,32 @@ public class DistractionGrenadeItem : MonoBehaviour
 
         const float totalLength = 0.012f * 6;                 // six 12mm segments
         // Max(0.1) avoids dividing by a zero tick time. With tickTime 3 and burnTimer 1.5,
-        // remaining is 0.5 and burnt is 0.036, so segments 0 to 2 stay full and 3 to 5 are hidden.
+        // remaining is 0.5 and unburnt 0.036, so segments 0 to 2 stay full and 3 to 5 are hidden.
         // The fuse shortens from its highest-index segment.
         float remaining = burning ? Mathf.Clamp01(1f - burnTimer / Mathf.Max(0.1f, grenade.tickTime)) : 1f;
-        float burnt = totalLength * remaining;
+        float unburnt = totalLength * remaining;
 
         Vector3 stubPos = Vector3.zero;
         for (int i = 0; i < segments.Length; i++)
         {
             Transform seg = segments[i];
             float segStart = i * 0.012f;
-            float segBurnt = Mathf.Clamp(burnt - segStart, 0f, 0.012f);
+            float segUnburnt = Mathf.Clamp(unburnt - segStart, 0f, 0.012f);
             // Segments shorter than 0.5mm are hidden rather than shrunk to a sliver.
-            bool alive = segBurnt > 0.0005f;
+            bool alive = segUnburnt > 0.0005f;
             if (seg.gameObject.activeSelf != alive) seg.gameObject.SetActive(alive);
 
             Vector3 fuseDir = seg.localRotation * Vector3.up;
-            // A burnt segment was last placed by half its burnt length, so its base is taken from
-            // Start rather than from where it stands now.
+            // A burning segment was last placed by half its unburnt length, so its base is taken
+            // from Start rather than from where it stands now.
             Vector3 stubLocalStart = segmentStarts[i];
             if (alive)
             {
-                seg.localScale = new Vector3(seg.localScale.x, segBurnt * 0.5f, seg.localScale.z);
-                seg.localPosition = stubLocalStart + fuseDir * (segBurnt * 0.5f);
+                seg.localScale = new Vector3(seg.localScale.x, segUnburnt * 0.5f, seg.localScale.z);
+                seg.localPosition = stubLocalStart + fuseDir * (segUnburnt * 0.5f);
                 // The spark follows the tip of the last visible segment; with none visible it sits
                 // at the fuse origin.
-                stubPos = stubLocalStart + fuseDir * segBurnt;
+                stubPos = stubLocalStart + fuseDir * segUnburnt;
             }
         }
 
