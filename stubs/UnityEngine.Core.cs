@@ -361,7 +361,7 @@ public static class Engine
     // As Unity's Instantiate: the whole hierarchy under the original's GameObject, each component
     // with its serialized fields; references into the copied hierarchy point at the copies.
 
-    internal static Object Clone(Object original, Vector3? position, Quaternion rotation)
+    internal static Object Clone(Object original, Vector3 position, Quaternion rotation)
     {
         if (Object.IsNull(original)) throw new ArgumentException("The Object you want to instantiate is null.");
         GameObject source = original as GameObject ?? (original as Component)?.go;
@@ -372,8 +372,8 @@ public static class Engine
         var pairs = new List<KeyValuePair<Component, Component>>();
         GameObject root = CloneTree(source.transform, null, map, pairs);
         root.name = source.name + "(Clone)";
-        root.transform.lp = position ?? source.transform.position;
-        root.transform.lr = position.HasValue ? Quaternion.Normalize(rotation) : source.transform.rotation;
+        root.transform.lp = position;
+        root.transform.lr = Quaternion.Normalize(rotation);
         foreach (KeyValuePair<Component, Component> p in pairs) CopyFields(p.Key, p.Value, map, 0);
         RefreshTree(root);
         return map[original];

@@ -153,7 +153,6 @@ public class Material : Object
 {
     private readonly Dictionary<string, Color> colors = new Dictionary<string, Color>();
     private readonly Dictionary<string, Texture> textures = new Dictionary<string, Texture>();
-    private readonly HashSet<string> keywords = new HashSet<string>();
 
     public Material(Shader shader)
     {
@@ -169,7 +168,8 @@ public class Material : Object
     public Color GetColor(string name) => colors.TryGetValue(name, out Color c) ? c : default;
     public void SetTexture(string name, Texture value) => textures[name] = value;
     public Texture GetTexture(string name) => textures.TryGetValue(name, out Texture t) ? t : null;
-    public void EnableKeyword(string keyword) => keywords.Add(keyword);
+    // Keywords only choose a shader variant, and this stand-in draws nothing, so none is kept.
+    public void EnableKeyword(string keyword) { }
 }
 
 // ---- lights, cameras, animation --------------------------------------------------------------
@@ -276,8 +276,6 @@ public class AudioSource : Behaviour
 
 public sealed class AudioClip : Object
 {
-    private float[] data = new float[0];
-
     private AudioClip() { }
 
     public int samples { get; private set; }
@@ -286,14 +284,8 @@ public sealed class AudioClip : Object
     public float length => frequency > 0 ? (float)samples / frequency : 0f;
 
     public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
-        new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, data = new float[lengthSamples * channels] };
+        new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency };
 
-    // Offsets count sample frames (one value per channel); data is interleaved.
-    public bool SetData(float[] values, int offsetSamples)
-    {
-        int start = offsetSamples * channels;
-        if (values == null || start < 0 || start > data.Length) return false;
-        Array.Copy(values, 0, data, start, Math.Min(values.Length, data.Length - start));
-        return true;
-    }
+    // Offsets count sample frames. Nothing plays here, so the samples are checked, not kept.
+    public bool SetData(float[] values, int offsetSamples) => values != null && offsetSamples >= 0 && offsetSamples <= samples;
 }
